@@ -1,0 +1,6 @@
+namespace EraseAndProg
+{
+    class HexParser
+    {
+    }
+}

@@ -1,0 +1,55 @@
+using System.ComponentModel;
+using System.Globalization;
+using System.Windows.Forms;
+
+namespace Utils.Custom
+{
+    /// <summary>
+    /// Same as LTextBox, but it accepts a 16-bit value, 0 to FFFF.
+    /// </summary>
+    public class LTextBox16 : TextBox
+    {
+        private ErrorProvider errorProvider = new ErrorProvider();
+
+        public LTextBox16()
+        {
+            PlaceholderText = "HEX";
+            KeyPress += (object s, KeyPressEventArgs e) =>
+            {
+                char ch = e.KeyChar;
+                // Backspace (0x08) is let through so the user can still edit. Paste bypasses this
+                // filter, so the validation below still runs.
+                if ((ch >= '0' && ch <= '9') || (ch >= 'A' && ch <= 'F') || (ch >= 'a' && ch <= 'f') || (ch == 0x08))
+                {
+                    //以把该事件的Handled属性设置为True来指出已经完成事件处理并不需要进一步处理。
+                }
+                else
+                {
+                    e.Handled = true;
+                }
+            };
+            // Validates on every edit. A fresh CancelEventArgs is used, so the Cancel it sets is
+            // discarded there.
+            TextChanged += (object s, EventArgs e) => LTextBox_Validating(this, new CancelEventArgs());
+            Validating += new CancelEventHandler(LTextBox_Validating);
+        }
+
+
+        private void LTextBox_Validating(object? s, CancelEventArgs e)
+        {
+            try
+            {
+                // Empty text or a value above FFFF fails here, and the box turns red.
+                ushort.Parse(Text, NumberStyles.HexNumber);
+                (s as TextBox)!.BackColor = Color.White;
+                errorProvider.Clear();
+            }
+            catch (Exception err)
+            {
+                e.Cancel = true;
+                (s as TextBox)!.BackColor = Color.Red;
+                errorProvider.SetError(this, err.Message);
+            }
+        }
+    }
+}
