@@ -35,7 +35,7 @@ namespace OptionByte
         {
             // Probe path: one 84-byte read starting at 0x48002020. OpTps.FromBytes picks fields
             // out of this block by fixed offsets.
-            if (Form.Port.CmType == CommType.Stlink)
+            if (Form.Port.CmType == CommType.Commbuf)
             {
                 CmdGroup cmdGroup = new CmdGroup("Read Option Bytes");
                 var ReadOB = new CmdRdMem(System.Convert.ToUInt32("0x48002020", 16), 84) { Name = "Read Option Byte" };
@@ -63,7 +63,7 @@ namespace OptionByte
                 Cmds.CmdGroupStateChanged += (name, state, phase) =>
                 {
                     PhaseUpdater?.Invoke(phase);
-                    if (state == TCmdResult.Failed)
+                    if (state == TCmdResult.FAILED)
                     {
                         // A phase of -1 tells listeners the sequence failed.
                         PhaseUpdater?.Invoke(-1);
@@ -90,7 +90,7 @@ namespace OptionByte
 
         void Cmds_CmdGroupStateChanged(string description, TCmdResult state, int phase = -1)
         {
-            if (state == TCmdResult.Failed)
+            if (state == TCmdResult.FAILED)
                 CmdResultNotify?.Invoke("Read Option Byte failed.");
         }
 
@@ -107,11 +107,11 @@ namespace OptionByte
 
         public void Write()
         {
-            if (Port.CmType == CommType.Stlink)
+            if (Port.CmType == CommType.Commbuf)
             {
                 // This is the same base address as Read, so the written block mirrors the read
                 // layout byte for byte.
-                var cmdWR = new CmdWrMem(System.Convert.ToUInt32("0x4800_2020".Replace("_", ""), 16), OPint.ToBytes()) { Name = "Option Write" };
+                var cmdWR = new CmdWrMem(System.Convert.ToUInt32("0x4800_2020".Replace("_", ""), 16), OPint.ToBytes(), false) { Name = "Option Write" };
                 var cmdGroup = new CmdGroup("Option Byte Write");
                 cmdGroup.AddCmd(cmdWR);
                 cmdGroup.CmdGroupStateChanged +=
@@ -119,13 +119,13 @@ namespace OptionByte
                 {
                     CmdResultNotify?.Invoke(name);
                     PhaseUpdater?.Invoke(phase);
-                    if (state == Utils.TCmdResult.Succeeded)
+                    if (state == Utils.TCmdResult.SUCCESS)
                     {
                         // The port is closed after a successful write, so a later command has to
                         // reopen it.
                         CommPort.CommPort.Instance().Close();
                     }
-                    else if (state == Utils.TCmdResult.Failed)
+                    else if (state == Utils.TCmdResult.FAILED)
                     {
                         PhaseUpdater?.Invoke(-1);
                     }
@@ -150,7 +150,7 @@ namespace OptionByte
                 cmds.CmdGroupStateChanged += (name, state, phase) =>
                 {
                     PhaseUpdater?.Invoke(phase);
-                    if (state == TCmdResult.Failed)
+                    if (state == TCmdResult.FAILED)
                     {
                         PhaseUpdater?.Invoke(-1);
                     }

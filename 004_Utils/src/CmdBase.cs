@@ -2,7 +2,6 @@ using CommPort;
 using RLog;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.Metrics;
 
 namespace Utils;
 

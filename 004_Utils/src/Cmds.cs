@@ -4,13 +4,6 @@ using System.Collections.Concurrent;
 namespace Utils
 {
     /// <summary>
-    /// Receives a single human-readable message, such as an exception text or a retry notice, that
-    /// is meant to be shown to the user.
-    /// </summary>
-    public delegate void CmdResultNotifyHandler(string text);
-
-
-    /// <summary>
     /// Two-phase write-protect command. It first sends the opcode pair and waits for an ACK, then
     /// sends the sector list and waits for a second ACK.
     /// </summary>
@@ -82,7 +75,7 @@ namespace Utils
             {
                 // Only the first byte is examined, so the buffer must hold at least one byte when
                 // this runs.
-                if (buf[0] == CMD_ACK)
+                if (buf[0] == CMD_ACK_BYTE)
                 {
                     buf.RemoveRange(0, 1);
                     // The ACK starts the second phase from inside the parse call, because the
@@ -91,7 +84,7 @@ namespace Utils
 
                     return TCmdResult.RUNING;
                 }
-                else if (buf[0] == CMD_NACK)
+                else if (buf[0] == CMD_NACK_BYTE)
                 {
                     buf.RemoveRange(0, 1);
                     return TCmdResult.FAILED;
@@ -105,13 +98,13 @@ namespace Utils
             }
             else if (state == CmdState.wait_ack2)
             {
-                if (buf[0] == CMD_ACK)
+                if (buf[0] == CMD_ACK_BYTE)
                 {
                     buf.RemoveRange(0, 1);
                     state = CmdState.idle;
                     return TCmdResult.SUCCESS;
                 }
-                else if (buf[0] == CMD_NACK)
+                else if (buf[0] == CMD_NACK_BYTE)
                 {
                     buf.RemoveRange(0, 1);
                     return TCmdResult.FAILED;
@@ -166,7 +159,7 @@ namespace Utils
                 // across reads still parses.
                 if (buf.Count > 1)
                 {
-                    if (buf[0] == CMD_ACK && buf[1] == CMD_ACK)
+                    if (buf[0] == CMD_ACK_BYTE && buf[1] == CMD_ACK_BYTE)
                     {
                         buf.RemoveRange(0, 2);
                         state = CmdState.idle;

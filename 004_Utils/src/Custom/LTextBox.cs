@@ -13,7 +13,7 @@ namespace Utils.Custom
 
         public LTextBox()
         {
-            PlaceholderText = "HEX";
+            AccessibleDescription = "HEX";
             KeyPress += (object s, KeyPressEventArgs e) =>
             {
                 char ch = e.KeyChar;

@@ -16,7 +16,7 @@ namespace Utils.Custom
 
         public LTextBox32()
         {
-            this.PlaceholderText = "HEX";
+            this.AccessibleDescription = "HEX";
             this.KeyPress += (s, e) =>
              {
                  var k = e.KeyChar;

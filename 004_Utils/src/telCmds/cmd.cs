@@ -6,11 +6,6 @@ using Utils.Custom;
 
 namespace Utils.telCmds
 {
-    /// <summary>
-    /// all_cnt is the command count when the group starts, and -1 or -3 as markers at other times.
-    /// </summary>
-    public delegate void StateChangedHandler(string name, TCmdResult stat, int all_cnt);//0,name,1 finished
-
     public abstract class TelCmd
     {
         protected CommPort.CommPort? _Port;
