@@ -52,6 +52,14 @@ namespace LibDevices {
         public ReadRegister ReadRegister {get;set;}
     }
 
+    /// <summary>
+    /// One chip description from chips/*.json; DeviceMgr keys the chips by DeviceID.
+    /// </summary>
+    public class Device
+    {
+        public uint DeviceID {get;set;}
+    }
+
     public class Field
     {
         public Parameters Parameters {get;set;}
