@@ -10,6 +10,7 @@ export TPS32MX_UART=${TPS32MX_UART:-/tmp/tps32mx-uart}
 export TPS32MX_TELNET_PORT=${TPS32MX_TELNET_PORT:-4444}
 lib=$here/ptyioctl/libptyioctl.so
 [ -f "$lib" ] || gcc -shared -fPIC -o "$lib" "$here/ptyioctl/ptyioctl.c" -ldl
+rm -f "$TPS32MX_UART"
 dotnet build "$here/ChipStandIn/ChipStandIn.csproj" -v q -nologo >/dev/null
 exe=$here/ChipStandIn/bin/Debug/net48/ChipStandIn.exe
 socat pty,raw,echo=0,link="$TPS32MX_UART" EXEC:"mono $exe uart" &

@@ -106,7 +106,7 @@ public class Bootloader
                 Send(Version, ACK);
                 break;
             case 0x13:
-                Send(ACK, 0x03, (byte)(Chip.DeviceId >> 24), (byte)(Chip.DeviceId >> 16), (byte)(Chip.DeviceId >> 8), (byte)(Chip.DeviceId & 0xFF), ACK);
+                Send(0x03, (byte)(Chip.DeviceId >> 24), (byte)(Chip.DeviceId >> 16), (byte)(Chip.DeviceId >> 8), (byte)(Chip.DeviceId & 0xFF), ACK);
                 break;
             case 0x31:
                 ReadMemory();
