@@ -69,6 +69,16 @@ public static class Links
         return result;
     }
 
+    public static IEnumerable<Control> All(Control control)
+    {
+        return control.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
+    }
+
+    public static void Click(Control form, string button)
+    {
+        All(form).OfType<Button>().First(b => b.Text == button).PerformClick();
+    }
+
     /// <summary>
     /// Waits up to 20 s, handling the forms' messages meanwhile.
     /// </summary>

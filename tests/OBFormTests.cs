@@ -6,22 +6,12 @@ namespace Tests;
 [Collection("chip")]
 public class OBFormTests
 {
-    static IEnumerable<Control> All(Control control)
-    {
-        return control.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
-    }
-
     /// <summary>
     /// The control of a field, in its register's group.
     /// </summary>
-    static Control Field(Form form, string reg, string field)
+    public static Control Field(Control form, string reg, string field)
     {
-        return All(form).First(c => c.Name == field && c.Parent!.Parent!.Text == reg);
-    }
-
-    static void Click(Form form, string button)
-    {
-        All(form).OfType<Button>().First(b => b.Text == button).PerformClick();
+        return Links.All(form).First(c => c.Name == field && c.Parent!.Parent!.Text == reg);
     }
 
     [Fact]
@@ -33,7 +23,7 @@ public class OBFormTests
         var form = ob.Form;
         form.Show();
         var rdp = Field(form, "OPTR", "rdp");
-        Click(form, "Read");
+        Links.Click(form, "Read");
         Assert.True(Links.WaitFor(() => rdp.Text != ""));
         Assert.Equal("AA", rdp.Text);
         Assert.Equal("3", Field(form, "OPTR", "nrst_mode").Text);
@@ -44,7 +34,7 @@ public class OBFormTests
         Field(form, "WRP1AR", "wrpxy_end").Text = "5";
         ((CheckBox)Field(form, "OPTR", "nboot0")).Checked = false;
         Field(form, "PCROP1ER", "pcropx_end").Text = "123";
-        Click(form, "Write");
+        Links.Click(form, "Write");
         Assert.Equal(5, ob.OPint.WRP1AR.wrpxy_end);
         Assert.Equal(0, ob.OPint.OPTR.nboot0);
         Assert.Equal(0x123u, ob.OPint.PCROP1ER.pcropx_end);

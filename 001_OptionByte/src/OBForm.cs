@@ -33,8 +33,8 @@ namespace OptionByte
             var regs = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true };
             foreach (var reg in typeof(OpTps).GetFields())
             {
-                var group = new GroupBox { Text = reg.Name, AutoSize = true };
-                var list = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Dock = DockStyle.Fill };
+                var group = new GroupBox { Text = reg.Name, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
+                var list = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Location = new Point(3, 16) };
                 foreach (var field in reg.FieldType.GetProperties())
                 {
                     Control box;
