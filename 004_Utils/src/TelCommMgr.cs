@@ -75,8 +75,8 @@ namespace Utils
         }
         void ComRcvDataHandler(byte[] bytes)
         {
-            // Parsing runs on a pool thread, so Parse may be running for several receive events at
-            // once.
+            // Parsing runs on a pool thread; the lock lets one reply be parsed at a time, since the
+            // next reply can arrive while Parse is still sending the next command.
             _ = Task.Run(() =>
             {
                 if (port.CmType == CommPort.CommType.telnet)
@@ -85,7 +85,8 @@ namespace Utils
                     {
                         return;
                     }
-                    Parse(System.Text.Encoding.UTF8.GetString(bytes));
+                    lock (CmdsQue)
+                        Parse(System.Text.Encoding.UTF8.GetString(bytes));
                     if (State == CommState.ng)
                     {
                         State = CommState.ok;
