@@ -25,15 +25,13 @@ public static class Links
     }
 
     /// <summary>
-    /// A new link lets the greeting go by, then halts the core; that first reply carries the
-    /// flash probe.
+    /// A new link halts the core first; that first reply carries the flash probe.
     /// </summary>
     public static void Telnet(bool fresh = false)
     {
         if (fresh || !Port.IsOpen || Port.CmType != CommType.telnet)
         {
             Port.Open(CommType.telnet, "127.0.0.1", TelnetPort);
-            Thread.Sleep(500);
             Exec(new CmdHalt());
         }
     }

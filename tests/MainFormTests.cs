@@ -22,7 +22,6 @@ public class MainFormTests
         Links.All(form).OfType<TextBox>().First(t => t.Text == "4444").Text = Links.TelnetPort.ToString();
         Links.Click(form, "Connect");
         Assert.True(Links.Port.IsOpen);
-        Thread.Sleep(500);
         var ob = Links.All(form).OfType<OptionByte.OBForm>().Single();
         Links.Click(ob, "Read");
         var rdp = OBFormTests.Field(ob, "OPTR", "rdp");

@@ -31,7 +31,6 @@ public class OpenOcd
             var stream = client.GetStream();
             var reader = new StreamReader(stream, Encoding.ASCII);
             var writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
-            writer.Write("Open On-Chip Debugger\r\n> ");
             // The first command of a connection probes the flash bank, as OpenOCD does.
             bool probed = false;
             string? line;
