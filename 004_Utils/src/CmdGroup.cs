@@ -82,8 +82,8 @@ public class CmdGroup : CmdBase
         if (CmdRunState == CmdGrpState.idle)
         {
             CmdGroupStateChanged?.Invoke($"{Name} ------------------------ started.", TCmdResult.RUNING, this.Count);
-            SendNextCmd();
             CmdRunState = CmdGrpState.running;
+            SendNextCmd();
         }
     }
 
