@@ -32,6 +32,7 @@ namespace CommPort
         readonly object locker = new();
         IDisposable? link;
         Stream? stream;
+        Thread? reader;
 
         public static CommPort Instance()
         {
@@ -67,7 +68,8 @@ namespace CommPort
             }
             var s = stream;
             PortOpened?.Invoke();
-            new Thread(() => ReadLoop(s, type)) { IsBackground = true, Name = "CommPort reader" }.Start();
+            reader = new Thread(() => ReadLoop(s, type)) { IsBackground = true, Name = "CommPort reader" };
+            reader.Start();
         }
 
         public void Write(byte[] bytes)
@@ -88,6 +90,7 @@ namespace CommPort
 
         public void Close()
         {
+            Thread? old;
             lock (locker)
             {
                 if (stream == null)
@@ -96,7 +99,13 @@ namespace CommPort
                 }
                 stream = null;
                 link!.Dispose();
+                old = reader;
             }
+            // Mono's serial stream reads through its file descriptor, which the next link may be
+            // given: the reader ends first (it waits at most its read timeout, unless a handler of
+            // DataReceived holds it).
+            if (old != Thread.CurrentThread)
+                old?.Join(1000);
             PortClosed?.Invoke();
         }
 
