@@ -58,6 +58,10 @@ public class MainFormTests
         Assert.Equal(new object[] { "AB", "CD", "FF" }, new[] { 1, 2, 3 }.Select(i => grid.Rows[16].Cells[i].Value));
         type.SelectedItem = MemGridView.EShowType.W32;
         Assert.Equal("03020100", grid.Rows[0].Cells[1].Value);
+        // A failed read clears the grid.
+        Links.All(mem).OfType<Utils.Custom.LTextBox32>().Single().Text = "0";
+        Links.Click(mem, "Read");
+        Assert.True(Links.WaitFor(() => grid.Rows.Count == 0));
         form.Close();
     }
 }

@@ -67,17 +67,27 @@ namespace MemoryEdit
                     if (state == TCmdResult.SUCCESS)
                         ShowRead(addr, bytes);
                     else if (state == TCmdResult.FAILED)
-                        CmdResultNotify?.Invoke(text);
+                        ReadFailed(text);
                 };
                 HandleCmd?.Invoke(group);
             }
             else
             {
                 var cmd = new CmdFlashRead(addr, (uint)count);
-                cmd.Notice += (text) => CmdResultNotify?.Invoke(text);
+                cmd.Notice += (text) => ReadFailed(text);
                 cmd.ReadRet += (bytes) => ShowRead(addr, bytes);
                 TelHandleCmd?.Invoke(cmd);
             }
+        }
+
+        /// <summary>
+        /// A failed read leaves no rows of an earlier one in the grid.
+        /// </summary>
+        private void ReadFailed(string text)
+        {
+            shown = new List<byte>();
+            grid.DoClear();
+            CmdResultNotify?.Invoke(text);
         }
 
         private void ShowRead(uint addr, List<byte> bytes)
