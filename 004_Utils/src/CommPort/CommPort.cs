@@ -143,7 +143,7 @@ namespace CommPort
                 }
                 text.Append(Encoding.UTF8.GetString(buf, 0, n));
                 int end;
-                while ((end = text.ToString().IndexOf("> ")) >= 0)
+                while ((end = text.ToString().IndexOf("> ", StringComparison.Ordinal)) >= 0)
                 {
                     var reply = text.ToString(0, end + 2).Replace("\r\n", ",").Replace('\n', ',');
                     text.Remove(0, end + 2);
