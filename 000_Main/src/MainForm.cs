@@ -34,8 +34,9 @@ namespace Main
             tel.CmdResultNotify += Log;
             ob.CmdResultNotify += Log;
             mem.CmdResultNotify += Log;
-            comm.CommStateChanged += ok => OnUi(() => state.Text = "Link: " + (ok ? "ok" : "no answer"));
-            tel.CommStateChanged += ok => OnUi(() => state.Text = "Link: " + (ok ? "ok" : "no answer"));
+            Action<bool> showState = ok => OnUi(() => state.Text = "Link: " + (ok ? "ok" : "no answer"));
+            comm.CommStateChanged += showState;
+            tel.CommStateChanged += showState;
             port.PortClosed += () => OnUi(() => state.Text = "Link: closed");
             CurrentContext.ChipInfo.PropertyChanged += (s, e) => OnUi(() => chipId.Text = $"Chip id: 0x{CurrentContext.ChipInfo.Id:X}");
 

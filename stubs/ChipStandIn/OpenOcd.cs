@@ -113,9 +113,17 @@ public class OpenOcd
         return new[] { $"invalid command name \"{string.Join(" ", w)}\"" };
     }
 
+    /// <summary>
+    /// The flash bank's bytes; null outside it.
+    /// </summary>
+    byte[]? ReadFlash(uint addr, int count)
+    {
+        return chip.Locate(addr, count)?.mem == chip.Flash ? chip.Read(addr, count) : null;
+    }
+
     IEnumerable<string> ReadMemory(uint addr, int count)
     {
-        var data = chip.Locate(addr, count)?.mem == chip.Flash ? chip.Read(addr, count) : null;
+        var data = ReadFlash(addr, count);
         if (data == null)
             return new[] { $"Failed to read memory at 0x{addr:x8}" };
         return Enumerable.Range(0, (count + 15) / 16).Select(row =>
@@ -128,7 +136,7 @@ public class OpenOcd
     IEnumerable<string> FillDouble(uint addr, ulong value, int count)
     {
         var data = Enumerable.Repeat(BitConverter.GetBytes(value), count).SelectMany(b => b).ToArray();
-        var old = chip.Locate(addr, data.Length)?.mem == chip.Flash ? chip.Read(addr, data.Length) : null;
+        var old = ReadFlash(addr, data.Length);
         if (old == null || old.Any(b => b != 0xFF) || !chip.Write(addr, data))
             return new[] { $"Error: flash at 0x{addr:x8} is not erased or not writable", "Error: failed writing" };
         return new[] { $"wrote {data.Length} bytes to 0x{addr:x8} in 0.001000s (8.000 KiB/s)" };
@@ -149,7 +157,7 @@ public class OpenOcd
     IEnumerable<string> VerifyImage(string file, uint addr)
     {
         var data = File.ReadAllBytes(file);
-        var flash = chip.Locate(addr, data.Length)?.mem == chip.Flash ? chip.Read(addr, data.Length) : null;
+        var flash = ReadFlash(addr, data.Length);
         if (flash == null)
             return new[] { $"Error: no flash bank found for address 0x{addr:x8}" };
         int diff = Enumerable.Range(0, data.Length).FirstOrDefault(i => flash[i] != data[i], -1);
