@@ -147,15 +147,21 @@ public class Bootloader
         }
     }
 
-    void ReadMemory()
+    /// <summary>
+    /// The address phase of Read and Write Memory: ACK for a good XOR, else NACK and null.
+    /// </summary>
+    uint? AcceptAddress()
     {
         var addr = Address();
+        Send(addr == null ? NACK : ACK);
+        return addr;
+    }
+
+    void ReadMemory()
+    {
+        var addr = AcceptAddress();
         if (addr == null)
-        {
-            Send(NACK);
             return;
-        }
-        Send(ACK);
         var count = Next(2);
         var data = (byte)(count[0] ^ count[1]) == 0xFF ? chip.Read(addr.Value, count[0] + 1) : null;
         if (data == null)
@@ -168,13 +174,9 @@ public class Bootloader
 
     void WriteMemory()
     {
-        var addr = Address();
+        var addr = AcceptAddress();
         if (addr == null)
-        {
-            Send(NACK);
             return;
-        }
-        Send(ACK);
         var count = Next();
         var data = Next(count + 1);
         bool ok = Xor(data.Prepend(count)) == Next() && chip.Write(addr.Value, data);
