@@ -97,8 +97,8 @@ public class CmdExErase : CmdBase
             Log.Instance().Info($"\r\n-------------------------->{this.Name}<------------------------------------------");
             // The opcode goes first; the erase body is sent only after Parse sees the first ack
             // and calls back into SendCmd.
-            Port.Write(new byte[] { CMD_EXERASE.Item1, CMD_EXERASE.Item2 });
             state = CmdState.wait_ack1;
+            Port.Write(new byte[] { CMD_EXERASE.Item1, CMD_EXERASE.Item2 });
         }
         else if (state == CmdState.wait_ack1)
         {

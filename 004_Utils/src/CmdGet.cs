@@ -31,8 +31,8 @@ public class CmdGet : CmdBase
         if (state == CmdState.idle)
         {
             Log.Instance().Info($"\r\n-------------------------->{this.Name}<------------------------------------------");
-            Port.Write(new byte[] { CMD_GET.Item1, CMD_GET.Item2 });
             state = CmdState.wait;
+            Port.Write(new byte[] { CMD_GET.Item1, CMD_GET.Item2 });
         }
     }
 

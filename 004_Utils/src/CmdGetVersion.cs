@@ -34,8 +34,8 @@ public class CmdGetVersion : CmdBase
         {
 
             Log.Instance().Info($"\r\n-------------------------->{this.Name}<------------------------------------------");
-            Port.Write(new byte[] { CMD_GETVERSION.Item1, CMD_GETVERSION.Item2 });
             state = CmdState.wait;
+            Port.Write(new byte[] { CMD_GETVERSION.Item1, CMD_GETVERSION.Item2 });
         }
     }
 

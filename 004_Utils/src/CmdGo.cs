@@ -33,8 +33,8 @@ public class CmdGo : CmdBase
         if (state == CmdState.idle)
         {
             Log.Instance().Info($"\r\n-------------------------->{this.Name}<------------------------------------------");
-            Port.Write(new byte[] { CMD_GO.Item1, CMD_GO.Item2 });
             state = CmdState.wait_ack1;
+            Port.Write(new byte[] { CMD_GO.Item1, CMD_GO.Item2 });
         }
         else if (state == CmdState.wait_ack1)
         {

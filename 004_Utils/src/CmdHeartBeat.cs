@@ -27,8 +27,8 @@ public class CmdHeartBeat : CmdBase
         if (state == CmdState.idle)
         {
             Log.Instance().Info($"\r\n-------------------------->{this.Name}<------------------------------------------");
-            this.Port.Write(new byte[] { CMD_GETID.Item1, CMD_GETID.Item2 });
             state = CmdState.wait;
+            this.Port.Write(new byte[] { CMD_GETID.Item1, CMD_GETID.Item2 });
         }
     }
 

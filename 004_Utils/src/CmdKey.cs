@@ -31,8 +31,8 @@ public class CmdKey : CmdBase
         if (state == CmdState.idle)
         {
             Log.Instance().Info($"\r\n-------------------------->{this.Name}<------------------------------------------");
-            Port.Write(new byte[] { CmdBase.CMD_KEY.Item1, CmdBase.CMD_KEY.Item2 });
             this.state = CmdState.wait;
+            Port.Write(new byte[] { CmdBase.CMD_KEY.Item1, CmdBase.CMD_KEY.Item2 });
         }
     }
 

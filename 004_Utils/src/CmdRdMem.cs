@@ -50,8 +50,8 @@ public class CmdRdMem : CmdBase
         if (state == CmdState.idle)
         {
             Log.Instance().Info($"\r\n-------------------------->{this.Name}<------------------------------------------");
-            Port.Write(new byte[] { CMD_READMEM.Item1, CMD_READMEM.Item2 });
             state = CmdState.wait_ack1;
+            Port.Write(new byte[] { CMD_READMEM.Item1, CMD_READMEM.Item2 });
         }
         else if (state == CmdState.wait_ack1)
         {

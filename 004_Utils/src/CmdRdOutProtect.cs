@@ -30,8 +30,8 @@ public class CmdRdOutProtect : CmdBase
         if (state == CmdState.idle)
         {
             Log.Instance().Info($"\r\n-------------------------->{this.Name}<------------------------------------------");
-            Port.Write(new byte[] { CMD_READ_PROECT.Item1, CMD_READ_PROECT.Item2 });
             state = CmdState.wait_ack1;
+            Port.Write(new byte[] { CMD_READ_PROECT.Item1, CMD_READ_PROECT.Item2 });
         }
     }
 

@@ -32,8 +32,8 @@ public class CmdRdOutUnProtect : CmdBase
         if (state == CmdState.idle)
         {
             Log.Instance().Info($"\r\n-------------------------->{this.Name}<------------------------------------------");
-            Port.Write(new byte[] { CMD_READ_UNPOTECT.Item1, CMD_READ_UNPOTECT.Item2 });
             state = CmdState.wait_ack1;
+            Port.Write(new byte[] { CMD_READ_UNPOTECT.Item1, CMD_READ_UNPOTECT.Item2 });
         }
     }
 

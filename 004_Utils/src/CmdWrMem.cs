@@ -52,8 +52,8 @@ public class CmdWrMem : CmdBase
         if (state == CmdState.idle)
         {
             Log.Instance().Info($"\r\n-------------------------->{this.Name}<------------------------------------------");
-            Port.Write(new byte[] { CMD_WRITEMEM.Item1, CMD_WRITEMEM.Item2 });
             state = CmdState.wait_ack1;
+            Port.Write(new byte[] { CMD_WRITEMEM.Item1, CMD_WRITEMEM.Item2 });
         }
         else if (state == CmdState.wait_ack1)
         {

@@ -41,8 +41,8 @@ namespace Utils
                     return;
                 }
                 Log.Instance().Info($"\r\n-------------------------->{Name}<------------------------------------------");
-                Port!.Write(new byte[2] { CMD_WRITE_PROTECT.Item1, CMD_WRITE_PROTECT.Item2 });
                 state = CmdState.wait_ack1;
+                Port!.Write(new byte[2] { CMD_WRITE_PROTECT.Item1, CMD_WRITE_PROTECT.Item2 });
             }
             else if (state == CmdState.wait_ack1)
             {
@@ -145,8 +145,8 @@ namespace Utils
             if (state == CmdState.idle)
             {
                 Log.Instance().Info($"\r\n-------------------------->{Name}<------------------------------------------");
-                Port!.Write(new byte[2] { CMD_WRITE_UNPROTECT.Item1, CMD_WRITE_UNPROTECT.Item2 });
                 state = CmdState.wait_ack1;
+                Port!.Write(new byte[2] { CMD_WRITE_UNPROTECT.Item1, CMD_WRITE_UNPROTECT.Item2 });
             }
         }
         public override TCmdResult Parse(List<byte> buf)
