@@ -12,7 +12,7 @@ namespace Tests;
 public class MainFormTests
 {
     [Fact]
-    public void ConnectedWindowShowsTheOptionBytesReadAndTheChipId()
+    public void TelnetConnectShowsTheChipIdAndFirstReadsFillTheMemoryAndOptionBytes()
     {
         Links.Port.Close();
         CurrentContext.ChipInfo.Id = 0;
@@ -22,11 +22,22 @@ public class MainFormTests
         Links.All(form).OfType<TextBox>().First(t => t.Text == "4444").Text = Links.TelnetPort.ToString();
         Links.Click(form, "Connect");
         Assert.True(Links.Port.IsOpen);
+        // Connect alone halts the core, whose reply carries the flash probe.
+        Assert.True(Links.WaitFor(() => Links.All(form).Any(c => c.Text == "Chip id: 0x468")));
+        // A button clicks only on the tab in view.
+        var tabs = Links.All(form).OfType<TabControl>().Single();
+        tabs.SelectedIndex = 1;
+        var mem = Links.All(form).OfType<MemView>().Single();
+        Links.Click(mem, "Read");
+        var grid = Links.All(mem).OfType<MemGridView>().Single();
+        Assert.True(Links.WaitFor(() => grid.Rows.Count == 16 && grid.Rows[15].Cells[1].Value != null));
+        Assert.Equal("0x08000000", grid.Rows[0].Cells[0].Value);
+        tabs.SelectedIndex = 0;
         var ob = Links.All(form).OfType<OptionByte.OBForm>().Single();
         Links.Click(ob, "Read");
         var rdp = OBFormTests.Field(ob, "OPTR", "rdp");
         Assert.True(Links.WaitFor(() => rdp.Text == "AA"));
-        Assert.True(Links.WaitFor(() => Links.All(form).Any(c => c.Text == "Chip id: 0x468")));
+        Assert.True(Links.Port.IsOpen);
         Assert.Contains(Links.All(form), c => c.Text == "Link: ok");
         Links.Click(form, "Disconnect");
         Assert.False(Links.Port.IsOpen);

@@ -3,6 +3,7 @@ using CommPort;
 using MemoryEdit;
 using Utils;
 using Utils.Context;
+using Utils.telCmds;
 
 namespace Main
 {
@@ -13,6 +14,7 @@ namespace Main
     public class MainForm : Form
     {
         private readonly CommPort.CommPort port = CommPort.CommPort.Instance();
+        private readonly TelCommMgr tel;
         private readonly ComboBox linkBox = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
         private readonly TextBox nameBox = new TextBox { Width = 160 };
         private readonly TextBox numberBox = new TextBox { Width = 70 };
@@ -22,6 +24,7 @@ namespace Main
 
         public MainForm(CommMgr comm, TelCommMgr tel)
         {
+            this.tel = tel;
             Text = "tps32mx flash tool";
             Size = new Size(1000, 750);
             var ob = new OptionByte.OptionByte(port);
@@ -70,7 +73,8 @@ namespace Main
         }
 
         /// <summary>
-        /// Serial: port name and baud rate. Telnet: host and TCP port.
+        /// Serial: port name and baud rate. Telnet: host and TCP port; the core is halted first,
+        /// and that first reply carries the flash probe with the chip id.
         /// </summary>
         private void Connect()
         {
@@ -78,6 +82,8 @@ namespace Main
             {
                 port.Open((CommType)linkBox.SelectedItem!, nameBox.Text, int.Parse(numberBox.Text));
                 state.Text = "Link: open";
+                if (port.CmType == CommType.telnet)
+                    tel.Exec(new CmdHalt());
             }
             catch (Exception ex)
             {
