@@ -45,6 +45,15 @@ public class MainFormTests
     }
 
     [Fact]
+    public void MainFormClosesWhileItsBoxesAreEmpty()
+    {
+        var form = new MainForm(Links.Comm, Links.Tel);
+        form.Show();
+        form.Close();
+        Assert.True(form.IsDisposed);
+    }
+
+    [Fact]
     public void MemoryViewReadFillsTheGridRows()
     {
         Links.Uart();

@@ -42,6 +42,8 @@ namespace Main
             tel.CommStateChanged += showState;
             port.PortClosed += () => OnUi(() => state.Text = "Link: closed");
             CurrentContext.ChipInfo.PropertyChanged += (s, e) => OnUi(() => chipId.Text = $"Chip id: 0x{CurrentContext.ChipInfo.Id:X}");
+            // Mono validates every box on close; an empty or red one must not hold the window open.
+            FormClosing += (s, e) => e.Cancel = false;
 
             linkBox.Items.AddRange(new object[] { CommType.Commbuf, CommType.telnet });
             linkBox.SelectedIndexChanged += (s, e) =>
