@@ -74,7 +74,7 @@ public class BootloaderTests
     {
         Links.Uart();
         var data = new byte[] { 1, 2, 3, 4 };
-        Assert.Equal(TCmdResult.SUCCESS, Links.Run(new CmdWrMem(Flash + 3 * 2048, data, false), new CmdWrMem(Flash + 40 * 2048, data, false), new CmdWrMem(Flash + 41 * 2048, data, false)));
+        Assert.Equal(TCmdResult.SUCCESS, Links.Run(new CmdWrMem(Flash + 3 * 2048, data, false), new CmdWrMem(Flash + 40 * 2048, data, false), new CmdWrMem(Flash + 41 * 2048, data, false), new CmdWrMem(Flash + 42 * 2048, data, false)));
         bool? erased = null;
         var pages = new CmdExErase(CmdExErase.ExEType.page4k, new List<ushort> { 3, 41 });
         pages.CmdResult += ok => erased = ok;
@@ -83,6 +83,8 @@ public class BootloaderTests
         Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }, Read(Flash + 3 * 2048, 4));
         Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }, Read(Flash + 41 * 2048, 4));
         Assert.Equal(data, Read(Flash + 40 * 2048, 4));
+        Assert.Equal(TCmdResult.SUCCESS, Links.Run(new CmdExErase(CmdExErase.ExEType.page8k, new List<ushort> { 42 })));
+        Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }, Read(Flash + 42 * 2048, 4));
         Assert.Equal(TCmdResult.SUCCESS, Links.Run(new CmdExErase(CmdExErase.ExEType.bank1)));
         Assert.Equal(data, Read(Flash + 40 * 2048, 4));
         Assert.Equal(TCmdResult.SUCCESS, Links.Run(new CmdExErase(CmdExErase.ExEType.mass)));

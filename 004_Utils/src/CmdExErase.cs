@@ -12,8 +12,8 @@ namespace Utils;
 public class CmdExErase : CmdBase
 {
     /// <summary>
-    /// mass, bank1 and bank2 are sent as two-byte special codes; page4k sends a page list instead.
-    /// page8k has no branch in SendCmd, so it sends only the checksum byte of an empty list.
+    /// mass, bank1 and bank2 are sent as two-byte special codes; page4k and page8k send a page list
+    /// instead.
     /// </summary>
     public enum ExEType
     {
@@ -54,11 +54,11 @@ public class CmdExErase : CmdBase
     /// </summary>
     /// <param name="etype"></param>
     /// <param name="epages"></param>
-    /// <exception cref="ArgumentNullException">when the erase type is page4k and epages is null</exception>
+    /// <exception cref="ArgumentNullException">when the erase type is page4k or page8k and epages is null</exception>
     public CmdExErase(ExEType etype, List<ushort>? epages = null)
     {
         EType = etype;
-        if (etype == ExEType.page4k)
+        if (etype == ExEType.page4k || etype == ExEType.page8k)
         {
             Name = "Sector Erase";
             if (epages != null)
@@ -67,9 +67,9 @@ public class CmdExErase : CmdBase
             }
             else
             {
-                // Only page4k needs the page list; for the other types epages stays unset and is
-                // never read.
-                throw new ArgumentNullException("Sector info can't be null for 4k erase");
+                // Only page4k and page8k need the page list; for the other types epages stays unset
+                // and is never read.
+                throw new ArgumentNullException("Sector info can't be null for page erase");
             }
         }
         else if (etype == ExEType.bank1)
@@ -124,7 +124,7 @@ public class CmdExErase : CmdBase
                 // 0xFF ^ 0xFD gives 0x02.
                 wrbytes.Add(Xor(wrbytes.ToArray()));
             }
-            else if (EType == ExEType.page4k)
+            else if (EType == ExEType.page4k || EType == ExEType.page8k)
             {
                 // number of pages to erase - 1
                 var npages = BitConverter.GetBytes((ushort)(epages.Count - 1));
@@ -171,6 +171,7 @@ public class CmdExErase : CmdBase
             else if (buf[0] == CMD_NACK_BYTE)
             {
                 buf.RemoveRange(0, 1);
+                state = CmdState.idle;
                 return TCmdResult.FAILED;
             }
             throw new Exception($"Parse command {Name},unkown code 0x{buf[0]:x}");
@@ -181,8 +182,7 @@ public class CmdExErase : CmdBase
             {
                 buf.RemoveRange(0, 1);
                 CmdResult?.Invoke(true);
-                // Only the success path returns to idle; after a nack the instance stays
-                // mid-sequence and sends nothing if it is run again.
+                // Success and nack both return to idle, so the instance can be run again.
                 state = CmdState.idle;
                 return TCmdResult.SUCCESS;
             }
@@ -190,6 +190,7 @@ public class CmdExErase : CmdBase
             {
                 buf.RemoveRange(0, 1);
                 CmdResult?.Invoke(false);
+                state = CmdState.idle;
                 return TCmdResult.FAILED;
             }
             throw new Exception($"Parse command {Name},unkown code 0x{buf[0]:x}");
