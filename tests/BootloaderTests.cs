@@ -142,4 +142,32 @@ public class BootloaderTests
         // The link still answers after the failure.
         Assert.Equal(TCmdResult.SUCCESS, Links.Run(new CmdKey()));
     }
+
+    /// <summary>
+    /// A command that answers every Parse with its Reply, and records that it was sent.
+    /// </summary>
+    class Probe : CmdBase
+    {
+        public TCmdResult Reply;
+        public bool Sent;
+        public override void SendCmd() => Sent = true;
+        public override TCmdResult Parse(List<byte> buf)
+        {
+            buf.Clear();
+            return Reply;
+        }
+    }
+
+    [Fact]
+    public void GroupSendsNothingAfterItsFailure()
+    {
+        var next = new Probe { Reply = TCmdResult.SUCCESS };
+        var group = new CmdGroup();
+        group.AddCmd(new Probe { Reply = TCmdResult.FAILED });
+        group.AddCmd(next);
+        group.SendCmd();
+        Assert.Equal(TCmdResult.FAILED, group.Parse(new List<byte> { CmdBase.CMD_NACK_BYTE }));
+        Assert.Equal(TCmdResult.FAILED, group.Parse(new List<byte> { CmdBase.CMD_ACK_BYTE }));
+        Assert.False(next.Sent);
+    }
 }

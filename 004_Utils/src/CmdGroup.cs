@@ -135,8 +135,10 @@ public class CmdGroup : CmdBase
                     {
                         CmdGroupStateChanged?.Invoke($"{Name}: {crntCmd.Name} failed!", TCmdResult.FAILED, -2);
                         crntCmd = null;
-                        // A failure stops the group; the remaining commands are never sent, and
-                        // the index stays where it is.
+                        // A failure stops the group: it goes back to idle, so data that comes later
+                        // sends none of the remaining commands, and a new run starts from the first.
+                        cmdindex = 0;
+                        CmdRunState = CmdGrpState.idle;
                         CmdRetState = TCmdResult.FAILED;
                     }
                 }
@@ -146,6 +148,7 @@ public class CmdGroup : CmdBase
                     cmds.Clear();
                     cmdindex = 0;
                     crntCmd = null;
+                    CmdRunState = CmdGrpState.idle;
                     CmdRetState = TCmdResult.FAILED;
                 }
             }
