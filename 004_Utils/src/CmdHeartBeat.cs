@@ -49,7 +49,8 @@ public class CmdHeartBeat : CmdBase
                     return TCmdResult.SUCCESS;
                 }
             }
-            else if (buf.Count > 0 && buf[0] == CMD_NACK_BYTE)
+            // A nack ends the heartbeat whether or not more bytes came with it.
+            if (buf.Count > 0 && buf[0] == CMD_NACK_BYTE)
             {
                 buf.RemoveRange(0, 1);
                 return TCmdResult.FAILED;

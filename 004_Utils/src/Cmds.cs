@@ -111,9 +111,10 @@ namespace Utils
                 }
                 else
                 {
-                    // Unknown bytes in the second phase are left in the buffer and the command
-                    // keeps waiting.
-                    return TCmdResult.RUNING;
+                    // An unknown byte in the second phase is dropped, and the command keeps
+                    // waiting for the ACK or NACK behind it.
+                    buf.RemoveRange(0, 1);
+                    return buf.Count > 0 ? Parse(buf) : TCmdResult.RUNING;
                 }
             }
             else
