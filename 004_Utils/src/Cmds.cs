@@ -278,41 +278,27 @@ namespace Utils
 
         private void Timer_Elapsed(object? sender, System.Timers.ElapsedEventArgs e)
         {
-            if (curntCmd == null)
+            // The timer and the port's reader take turns on the current command and the buffer.
+            lock (buf)
             {
-                if (CmdsQue.TryDequeue(out CmdBase? t))
+                if (curntCmd == null)
                 {
-                    // SendCmd is called just below, within the same tick.
-                    curntCmd = t;//下面sendCmd
-                }
-                else
-                {
-                    time_tick++;
-                    // A heartbeat is sent on the fifth consecutive idle tick, roughly 5 seconds
-                    // with the 1000 ms timer.
-                    if (time_tick > 4)
+                    if (CmdsQue.TryDequeue(out CmdBase? t))
                     {
-                        curntCmd = new CmdHeartBeat(port);
-                        time_tick = 0;
+                        // SendCmd is called just below, within the same tick.
+                        curntCmd = t;//下面sendCmd
                     }
-                }
-                try
-                {
-                    curntCmd?.SendCmd();
-                }
-                catch (Exception ex)
-                {
-                    CmdResultNotify?.Invoke(ex.Message);
-                }
-            }
-            else
-            {
-                // A sync command still pending after a tick is replaced by a new one and resent on
-                // every tick until it answers.
-                if (curntCmd is CmdSync)//Always keep comm-sync
-                {
-                    CmdResultNotify?.Invoke($"Sync failed,try again");
-                    curntCmd = new CmdSync(port);//obj does not reused, create new
+                    else
+                    {
+                        time_tick++;
+                        // A heartbeat is sent on the fifth consecutive idle tick, roughly 5 seconds
+                        // with the 1000 ms timer.
+                        if (time_tick > 4)
+                        {
+                            curntCmd = new CmdHeartBeat(port);
+                            time_tick = 0;
+                        }
+                    }
                     try
                     {
                         curntCmd?.SendCmd();
@@ -324,14 +310,32 @@ namespace Utils
                 }
                 else
                 {
-                    // Other commands are given about 4 ticks without data. After that the timer
-                    // stops, the command is dropped and the state goes to ng.
-                    if (++WaitCnt > 3)
+                    // A sync command still pending after a tick is replaced by a new one and resent on
+                    // every tick until it answers.
+                    if (curntCmd is CmdSync)//Always keep comm-sync
                     {
-                        ts_timer.Stop();
-                        WaitCnt = 0;
-                        curntCmd = null;
-                        State = CommState.ng;
+                        CmdResultNotify?.Invoke($"Sync failed,try again");
+                        curntCmd = new CmdSync(port);//obj does not reused, create new
+                        try
+                        {
+                            curntCmd?.SendCmd();
+                        }
+                        catch (Exception ex)
+                        {
+                            CmdResultNotify?.Invoke(ex.Message);
+                        }
+                    }
+                    else
+                    {
+                        // Other commands are given about 4 ticks without data. After that the timer
+                        // stops, the command is dropped and the state goes to ng.
+                        if (++WaitCnt > 3)
+                        {
+                            ts_timer.Stop();
+                            WaitCnt = 0;
+                            curntCmd = null;
+                            State = CommState.ng;
+                        }
                     }
                 }
             }
@@ -347,8 +351,11 @@ namespace Utils
                 // Bytes are appended to the persistent buffer, so a reply split across several
                 // reads accumulates until a command can parse it.
                 State = CommState.ok;
-                buf.AddRange(bytes);
-                Parse(buf);
+                lock (buf)
+                {
+                    buf.AddRange(bytes);
+                    Parse(buf);
+                }
             }
         }
         void Parse(List<byte> buf)
