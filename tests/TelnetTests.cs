@@ -1,3 +1,4 @@
+using System.Reflection;
 using Utils.Context;
 using Utils;
 using Utils.telCmds;
@@ -97,6 +98,16 @@ public class TelnetTests
     {
         CurrentContext.ChipInfo.Id = 0;
         Links.Telnet(fresh: true);
+        Assert.Equal(0x468u, CurrentContext.ChipInfo.Id);
+    }
+
+    [Fact]
+    public void ChipIdRightBeforeThePromptIsRead()
+    {
+        var tel = new TelCommMgr();
+        typeof(TelCommMgr).GetField("curntCmd", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(tel, new CmdHalt());
+        CurrentContext.ChipInfo.Id = 0;
+        typeof(TelCommMgr).GetMethod("Parse", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(tel, new object[] { "halt,device id = 0x00000468> " });
         Assert.Equal(0x468u, CurrentContext.ChipInfo.Id);
     }
 

@@ -26,6 +26,7 @@ namespace Utils
 
         TelCmd? curntCmd = null;
         readonly ConcurrentQueue<TelCmd> CmdsQue = new();
+        Task parsing = Task.CompletedTask;
 
 
         private const string DEVICEID_TAG = "device id =";
@@ -75,9 +76,9 @@ namespace Utils
         }
         void ComRcvDataHandler(byte[] bytes)
         {
-            // Parsing runs on a pool thread; the lock lets one reply be parsed at a time, since the
-            // next reply can arrive while Parse is still sending the next command.
-            _ = Task.Run(() =>
+            // Parsing runs on a pool thread, one reply after the other in the order they came, since
+            // the next reply can arrive while Parse is still sending the next command.
+            parsing = parsing.ContinueWith(_ =>
             {
                 if (port.CmType == CommPort.CommType.telnet)
                 {
@@ -85,8 +86,7 @@ namespace Utils
                     {
                         return;
                     }
-                    lock (CmdsQue)
-                        Parse(System.Text.Encoding.UTF8.GetString(bytes));
+                    Parse(System.Text.Encoding.UTF8.GetString(bytes));
                     if (State == CommState.ng)
                     {
                         State = CommState.ok;
@@ -101,11 +101,13 @@ namespace Utils
                 try
                 {
                     // Any reply containing "device id =" updates the chip ID, whichever command is
-                    // current. The value runs up to the next comma and is parsed as hex.
+                    // current. The value runs up to the next comma, line break or prompt, or to the
+                    // end of the reply, and is parsed as hex.
                     var i = cmds_str.IndexOf(DEVICEID_TAG);
                     if (i > -1)
                     {
-                        var end = cmds_str.IndexOf(",", i) - i - DEVICEID_TAG.Length;
+                        var stop = cmds_str.IndexOfAny(new[] { ',', '\r', '\n', '>' }, i);
+                        var end = (stop < 0 ? cmds_str.Length : stop) - i - DEVICEID_TAG.Length;
                         var id = cmds_str.Substring(i + DEVICEID_TAG.Length, end).Trim();
                         Context.CurrentContext.ChipInfo.Id = Convert.ToUInt32(id, 16);
                     }
@@ -114,17 +116,23 @@ namespace Utils
                     {
                         // Waits 500 ms after a success before sending the next queued command.
                         System.Threading.Thread.Sleep(500);
-                        if (CmdsQue.TryDequeue(out curntCmd))
+                        lock (CmdsQue)
                         {
-                            curntCmd.Port ??= port;
-                            curntCmd.Send();
+                            if (CmdsQue.TryDequeue(out curntCmd))
+                            {
+                                curntCmd.Port ??= port;
+                                curntCmd.Send();
+                            }
                         }
                     }
                     else if (ret == TCmdResult.FAILED)
                     {
                         // One failure discards all queued commands.
-                        CmdsQue.Clear();
-                        curntCmd = null;
+                        lock (CmdsQue)
+                        {
+                            CmdsQue.Clear();
+                            curntCmd = null;
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -137,19 +145,22 @@ namespace Utils
 
         /// <summary>
         /// Sends at once when idle. Otherwise the command is queued and sent only after the current
-        /// one succeeds.
+        /// one succeeds. The lock keeps Parse from ending the current command in between.
         /// </summary>
         public void Exec(TelCmd cmd)
         {
-            if (curntCmd == null)
+            lock (CmdsQue)
             {
-                cmd.Port ??= port;
-                curntCmd = cmd;
-                cmd.Send();
-            }
-            else
-            {
-                CmdsQue.Enqueue(cmd);
+                if (curntCmd == null)
+                {
+                    cmd.Port ??= port;
+                    curntCmd = cmd;
+                    cmd.Send();
+                }
+                else
+                {
+                    CmdsQue.Enqueue(cmd);
+                }
             }
         }
     }
