@@ -52,5 +52,28 @@ public class TelnetParseTests
         Assert.Equal(TCmdResult.RUNING, cmd.Parse("\r\n> "));
         Assert.Equal(TCmdResult.SUCCESS, cmd.Parse("0x08000000: ff,> "));
         Assert.Equal(TCmdResult.SUCCESS, new CstmCmd("reset").Parse("reset,> "));
+        var echoFirst = new CstmCmd("flash mdb 0 1", "0x08000000:");
+        Assert.Equal(TCmdResult.RUNING, echoFirst.Parse("flash mdb 0 1,"));
+        Assert.Equal(TCmdResult.SUCCESS, echoFirst.Parse("0x08000000: ff,> "));
+    }
+
+    [Fact]
+    public void WriteRSucceedsOnlyOnAWrittenRegisterAtThePrompt()
+    {
+        var cmd = new WriteR(new KeyValuePair<uint, uint>(0x20, 0xFFEFF8AA));
+        Assert.Equal(TCmdResult.RUNING, cmd.Parse("tps32mx option_write 0 32 4293916842"));
+        Assert.Equal(TCmdResult.SUCCESS, cmd.Parse(",option register [0x48002020] = 0xffeff8aa written,> "));
+        var bad = new WriteR(new KeyValuePair<uint, uint>(3, 1));
+        Assert.Equal(TCmdResult.FAILED, bad.Parse("tps32mx option_write 0 3 1,Error: no option register at offset 0x3,> "));
+    }
+
+    [Fact]
+    public void SequenceWithNoActiveCommandFails()
+    {
+        TCmdResult? state = null;
+        var seq = new CmdSeq();
+        seq.CmdGroupStateChanged += (name, result, phase) => state = result;
+        Assert.Equal(TCmdResult.FAILED, seq.Parse("> "));
+        Assert.Equal(TCmdResult.FAILED, state);
     }
 }

@@ -406,7 +406,7 @@ namespace Utils.telCmds
             }
             else
             {
-                CmdGroupStateChanged?.Invoke(Name + ": " + crntCmd!.Name, TCmdResult.FAILED, -1);
+                CmdGroupStateChanged?.Invoke(Name, TCmdResult.FAILED, -1);
                 AllCompleted?.Invoke(Name, false);
                 return TCmdResult.FAILED;
             }
@@ -486,6 +486,12 @@ namespace Utils.telCmds
             {
                 ActionRet?.Invoke(true);
                 return TCmdResult.SUCCESS;
+            }
+            // Without the okstring, a failure is told only at the prompt: the rest of the reply
+            // may still come.
+            else if (!cmd.Contains('>'))
+            {
+                return TCmdResult.RUNING;
             }
             else
             {
@@ -605,6 +611,12 @@ namespace Utils.telCmds
 
         public override TCmdResult Parse(string cmd)
         {
+            // The '>' prompt marks a complete reply. Text before it only keeps the command
+            // running.
+            if (!cmd.Contains('>'))
+            {
+                return TCmdResult.RUNING;
+            }
             // WriteRet fires once for each "written" segment between NUL or CR characters, with
             // Addr, which the constructor does not set.
             string[] s1 = cmd.Split("\0\r".ToCharArray());
@@ -615,11 +627,11 @@ namespace Utils.telCmds
                     WriteRet?.Invoke(Addr, reg.Value);
                 }
             }
-            // Always returns SUCCESS on the first chunk. The reply must contain a comma, or
-            // strs[1] throws.
+            // The notice shows the line after the echo, or the whole reply when it has one line;
+            // only a reply that tells the register was written succeeds.
             string[] strs = cmd.Split(',');
-            Notice?.Invoke($" {strs[1]} [0x{(reg.Key + baseAddr):x}] = 0x{reg.Value:x},");
-            return TCmdResult.SUCCESS;
+            Notice?.Invoke($" {(strs.Length > 1 ? strs[1] : cmd)} [0x{(reg.Key + baseAddr):x}] = 0x{reg.Value:x},");
+            return cmd.Contains("written") ? TCmdResult.SUCCESS : TCmdResult.FAILED;
         }
     }
 }
