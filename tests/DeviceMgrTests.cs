@@ -17,6 +17,9 @@ public class DeviceMgrTests
         File.WriteAllText(Path.Combine(dir, "chips", "a.json"), "{\"DeviceID\": 1128}");
         File.WriteAllText(Path.Combine(dir, "chips", "b.json"), "{\"DeviceID\": 1040}");
         File.WriteAllText(Path.Combine(dir, "chips", "c.txt"), "{\"DeviceID\": 1}");
+        // A second file of chip 1128 and a malformed one leave the others loaded.
+        File.WriteAllText(Path.Combine(dir, "chips", "d.json"), "{\"DeviceID\": 1128}");
+        File.WriteAllText(Path.Combine(dir, "chips", "e.json"), "{\"DeviceID\": ");
         DeviceMgr mgr;
         // DeviceMgr reads chips/ in the working folder of its first use, once per process.
         Directory.SetCurrentDirectory(dir);

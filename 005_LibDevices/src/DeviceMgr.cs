@@ -38,9 +38,8 @@ namespace LibDevices {
                 if (fi.Extension == ".json") {
                     var device = LoadDeviceInfo(file);
                     if (device != null) {
-                        // Add throws on a repeated DeviceID, so two files describing the same chip
-                        // abort loading and the constructor fails.
-                        devices.Add(device.DeviceID, device);
+                        // Of two files describing the same chip, the one read last is kept.
+                        devices[device.DeviceID] = device;
                     }
                 }
             }
@@ -48,10 +47,15 @@ namespace LibDevices {
 
         private Device? LoadDeviceInfo(String fileName) {
             var data = System.IO.File.ReadAllText(fileName);
-            // A file holding the JSON literal null yields null here and is skipped; malformed JSON
-            // throws instead.
-            var device = JsonSerializer.Deserialize<Device>(data);
-            return device;
+            // A file holding the JSON literal null, or malformed JSON, yields null here and is
+            // skipped.
+            try {
+                var device = JsonSerializer.Deserialize<Device>(data);
+                return device;
+            }
+            catch (JsonException) {
+                return null;
+            }
         }
     }
 }
