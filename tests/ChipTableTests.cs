@@ -8,7 +8,7 @@ public class ChipTableTests
     [Fact]
     public void ChipIsFoundByNumericAndTextId()
     {
-        var chip = ChipConfigHelper.GetChipConfg(0x468);
+        var chip = ChipConfigHelper.GetChipConfig(0x468);
         Assert.Equal("TPS32MX103CB", chip.PartNumber);
         Assert.Equal(128.0, chip.Flashsize);
         Assert.Equal(2.0, chip.DBank.Bank);
@@ -16,10 +16,10 @@ public class ChipTableTests
         Assert.Equal(1.0, chip.SBank.Bank);
         Assert.Equal(64.0, chip.SBank.SectorNum);
         Assert.Equal(2.0, chip.SBank.SectorSize);
-        Assert.Same(chip, ChipConfigHelper.GetChipConfg("0x468"));
+        Assert.Same(chip, ChipConfigHelper.GetChipConfig("0x468"));
         // The text lookup is exact; the numeric one ignores case and has no leading zero.
-        Assert.Null(ChipConfigHelper.GetChipConfg("0X468"));
-        Assert.Null(ChipConfigHelper.GetChipConfg(0x999));
+        Assert.Null(ChipConfigHelper.GetChipConfig("0X468"));
+        Assert.Null(ChipConfigHelper.GetChipConfig(0x999));
     }
 
     [Fact]

@@ -39,7 +39,7 @@ namespace OptionByte
             {
                 CmdGroup cmdGroup = new CmdGroup("Read Option Bytes");
                 var ReadOB = new CmdRdMem(System.Convert.ToUInt32("0x48002020", 16), 84) { Name = "Read Option Byte" };
-                ReadOB.BytesRead += new Readbytes(Red_BytesRead);
+                ReadOB.BytesRead += new Readbytes(ReadOB_BytesRead);
                 
                 cmdGroup.AddCmd(ReadOB);
                 cmdGroup.CmdGroupStateChanged += new Utils.StateChangedHandler(Cmds_CmdGroupStateChanged);
@@ -98,7 +98,7 @@ namespace OptionByte
         /// Fires when the block read completes. It assumes at least 84 bytes, since OpTps.FromBytes
         /// slices up to offset 84.
         /// </summary>
-        void Red_BytesRead(string name,byte[] bytes)
+        void ReadOB_BytesRead(string name,byte[] bytes)
         {
             OPint.FromBytes(bytes);
             CmdResultNotify?.Invoke(name+" succeeded.");

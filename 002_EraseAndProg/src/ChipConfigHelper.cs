@@ -16,13 +16,13 @@ namespace EraseAndProg
             Init();
         }
 
-        public static ChipConfig GetChipConfg(long id)
+        public static ChipConfig GetChipConfig(long id)
         {
             // Formats the id as uppercase hex with a "0x" prefix and no padding, so 0x413 matches
             // "0x413" in any letter case but not "0x0413".
             return lists.FirstOrDefault(row => row.DeviceId.Equals("0x" + id.ToString("X"), StringComparison.OrdinalIgnoreCase));
         }
-        public static ChipConfig GetChipConfg(string id)
+        public static ChipConfig GetChipConfig(string id)
         {
             // Exact, case-sensitive match on the stored text, unlike the numeric overload.
             return lists.FirstOrDefault(row => row.DeviceId == id);
@@ -46,7 +46,7 @@ namespace EraseAndProg
                         ConfigureDataTable = _ => new ExcelDataReader.ExcelDataTableConfiguration() { UseHeaderRow = true }
                     });
 
-                    PropertyInfo[] propertys = typeof(ChipConfig).GetProperties();
+                    PropertyInfo[] properties = typeof(ChipConfig).GetProperties();
 
                     var cols = ds.Tables[0].Columns;
                     foreach (DataRow dr in ds.Tables[0].Rows)
@@ -74,7 +74,7 @@ namespace EraseAndProg
 
                             // A column matches a property by name, ignoring case, or by exact
                             // Display name.
-                            var pi = propertys.FirstOrDefault(row => {
+                            var pi = properties.FirstOrDefault(row => {
                                 if (row.Name.Equals(col.ColumnName, StringComparison.OrdinalIgnoreCase))
                                     return true;
                                 var display = row.GetCustomAttribute<System.ComponentModel.DataAnnotations.DisplayAttribute>();

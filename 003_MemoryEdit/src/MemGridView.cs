@@ -20,19 +20,19 @@ namespace MemoryEdit
             W32 = 4,
         }
         public uint StartAddr { get; set; }
-        private EShowType stpe = EShowType.W32;
+        private EShowType showType = EShowType.W32;
 
         /// <summary>
-        /// Reshape runs before stpe is assigned, so the new type is passed in explicitly rather
+        /// Reshape runs before showType is assigned, so the new type is passed in explicitly rather
         /// than read back from ShowType.
         /// </summary>
         public EShowType ShowType
         {
-            get { return stpe; } set
+            get { return showType; } set
             {
-                if (stpe != value)
+                if (showType != value)
                     Reshape(value);
-                stpe = value;
+                showType = value;
             }
         }
         public MemGridView()

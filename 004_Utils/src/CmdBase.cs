@@ -59,8 +59,8 @@ public abstract class CmdBase
     public readonly Tuple<byte, byte> CMD_EXSPECIAL = new Tuple<byte, byte>(0X52, 0Xad);
     public readonly Tuple<byte, byte> CMD_WRITE_PROTECT = new Tuple<byte, byte>(0X71, 0X8e);
     public readonly Tuple<byte, byte> CMD_WRITE_UNPROTECT = new Tuple<byte, byte>(0X72, 0X8d);
-    public readonly Tuple<byte, byte> CMD_READ_PROECT = new Tuple<byte, byte>(0X73, 0X8c);
-    public readonly Tuple<byte, byte> CMD_READ_UNPOTECT = new Tuple<byte, byte>(0X74, 0X8b);
+    public readonly Tuple<byte, byte> CMD_READ_PROTECT = new Tuple<byte, byte>(0X73, 0X8c);
+    public readonly Tuple<byte, byte> CMD_READ_UNPROTECT = new Tuple<byte, byte>(0X74, 0X8b);
     public readonly Tuple<byte, byte> CMD_CHECKSUM = new Tuple<byte, byte>(0X80, 0X7f);
     /// <summary>
     /// Unlike the other pairs this one is static, so CmdKey reads it through the class name.

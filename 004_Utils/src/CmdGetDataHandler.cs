@@ -5,4 +5,4 @@ namespace Utils;
 /// <summary>
 /// Receives the version and the set of command codes that are supported.
 /// </summary>
-public delegate void CmdGetDataHandler(ushort verion, HashSet<byte> supported_cmds);
+public delegate void CmdGetDataHandler(ushort version, HashSet<byte> supported_cmds);

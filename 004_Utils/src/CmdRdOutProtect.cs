@@ -31,7 +31,7 @@ public class CmdRdOutProtect : CmdBase
         {
             Log.Instance().Info($"\r\n-------------------------->{this.Name}<------------------------------------------");
             state = CmdState.wait_ack1;
-            Port.Write(new byte[] { CMD_READ_PROECT.Item1, CMD_READ_PROECT.Item2 });
+            Port.Write(new byte[] { CMD_READ_PROTECT.Item1, CMD_READ_PROTECT.Item2 });
         }
     }
 

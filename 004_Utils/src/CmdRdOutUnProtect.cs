@@ -33,7 +33,7 @@ public class CmdRdOutUnProtect : CmdBase
         {
             Log.Instance().Info($"\r\n-------------------------->{this.Name}<------------------------------------------");
             state = CmdState.wait_ack1;
-            Port.Write(new byte[] { CMD_READ_UNPOTECT.Item1, CMD_READ_UNPOTECT.Item2 });
+            Port.Write(new byte[] { CMD_READ_UNPROTECT.Item1, CMD_READ_UNPROTECT.Item2 });
         }
     }
 

@@ -3,4 +3,4 @@ namespace Utils;
 /// <summary>
 /// Receives the version carried by a heartbeat.
 /// </summary>
-public delegate void HeartBeatDataHandler(ushort verion);
+public delegate void HeartBeatDataHandler(ushort version);
