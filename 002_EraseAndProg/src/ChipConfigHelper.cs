@@ -29,15 +29,14 @@ namespace EraseAndProg
         }
         static void Init()
         {
-            var fileName = $"EraseAndProg.Configs.deviceid.xlsx";
+            var fileName = "EraseAndProg.Configs.deviceid.xlsx";
             // ExcelDataReader needs the code-page encodings, which .NET does not register by
             // default.
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             var assembly = Assembly.GetExecutingAssembly();
-            var resourcePath = fileName ?? "";
             // The resource name is the default namespace plus folder plus file name; if it
             // differs, the stream is null.
-            using (var stream = assembly.GetManifestResourceStream(resourcePath))
+            using (var stream = assembly.GetManifestResourceStream(fileName))
             {
                 using (var reader = ExcelDataReader.ExcelReaderFactory.CreateOpenXmlReader(stream))
                 {

@@ -145,8 +145,7 @@ namespace MemoryEdit
                         items.Add(ascii);
                         // items is a new list each iteration, so each queued row captures its own
                         // values.
-                        Action act = new(() => { Rows.Add(items.ToArray()); });
-                        this.Invoke(act);
+                        this.Invoke(() => { Rows.Add(items.ToArray()); });
                     }
                     break;
                 case EShowType.W16:
@@ -165,8 +164,7 @@ namespace MemoryEdit
                             idx += 2;
                         }
                         items.Add(ascii);
-                        Action act = new(() => { Rows.Add(items.ToArray()); });
-                        this.Invoke(act);
+                        this.Invoke(() => { Rows.Add(items.ToArray()); });
                     }
                     break;
                 case EShowType.W32:
@@ -184,8 +182,7 @@ namespace MemoryEdit
                             idx += 4;
                         }
                         items.Add(ascii);
-                        Action act = new(() => { Rows.Add(items.ToArray()); });
-                        this.Invoke(act);
+                        this.Invoke(() => { Rows.Add(items.ToArray()); });
                     }
                     break;
             }

@@ -59,7 +59,7 @@ public class CmdGet : CmdBase
                         {
                             cmds.Add(buf[3 + i]);
                         }
-                        CmdGetData?.Invoke((byte)version, cmds);
+                        CmdGetData?.Invoke(version, cmds);
                         buf.RemoveRange(0, len);
                         state = CmdState.idle;
                         return TCmdResult.SUCCESS;

@@ -170,7 +170,6 @@ public class CmdGroup : CmdBase
         var cnt = 0;
         for (int i = 0; i < cmds.Count; i++)
         {
-            var cmd = cmds[i];
             cnt += 1;
         }
         return cnt;

@@ -45,8 +45,8 @@ public class CmdRdOutUnProtect : CmdBase
         {
             if (buf.Count > 1)
             {
-                // Both acks are needed, as with protection on; the literals are the ack code.
-                if (buf[0] == 0xA3 && buf[1] == 0xA3)
+                // Both acks are needed, as with protection on.
+                if (buf[0] == CMD_ACK_BYTE && buf[1] == CMD_ACK_BYTE)
                 {
                     buf.RemoveRange(0, 2);
                     state = CmdState.idle;

@@ -314,7 +314,7 @@ namespace Utils
                     // every tick until it answers.
                     if (curntCmd is CmdSync)//Always keep comm-sync
                     {
-                        CmdResultNotify?.Invoke($"Sync failed,try again");
+                        CmdResultNotify?.Invoke("Sync failed,try again");
                         curntCmd = new CmdSync(port);//obj does not reused, create new
                         try
                         {

@@ -131,7 +131,7 @@ namespace Utils.telCmds
             if (cmd.Contains('>'))
             {
                 Log.Instance().Info(cmd);
-                Notice?.Invoke($"{cmd}");
+                Notice?.Invoke(cmd);
                 return TCmdResult.SUCCESS;
             }
             return TCmdResult.RUNING;
@@ -241,7 +241,7 @@ namespace Utils.telCmds
                 // because the echo can arrive before the prompt.
                 if (reset_recv || cmd.Contains("reset"))
                 {
-                    Notice?.Invoke($"reset");
+                    Notice?.Invoke("reset");
                     return TCmdResult.SUCCESS;
                 }
                 return TCmdResult.FAILED;
