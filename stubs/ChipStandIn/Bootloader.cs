@@ -1,5 +1,5 @@
 // Stand-in: the chip's UART bootloader, spoken on standard input and output (socat makes that a
-// serial port). It speaks the protocol as the Cmd* classes of 004_Utils build and parse it.
+// serial port). It speaks the protocol as the Cmd* classes of Utils build and parse it.
 namespace ChipStandIn;
 
 public class Bootloader
